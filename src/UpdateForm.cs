@@ -155,7 +155,7 @@ namespace MelriVan
                         // Devices already known only get LastSeen refreshed so the prune step
                         // keeps them. New ones are added to the combo box through Invoke, because
                         // this loop runs on a worker thread and controls may only be touched on
-                        // the UI thread.
+                        // the UI thread. They are recorded only once the Invoke has gone through.
                         if (foundSerialDevices.ContainsKey(serialNumber))
                         {
                             foundSerialDevices[serialNumber].LastSeen = Utilities.GetCurrentUnixTime();
@@ -165,9 +165,9 @@ namespace MelriVan
                         {
                             SerialDevice device = new SerialDevice(firmwareVersion, serialPortName, productId, label, serialNumber);
                             device.LastSeen = Utilities.GetCurrentUnixTime();
-                            foundSerialDevices.Add(serialNumber, device);
                             AddDeviceDelegate del = new AddDeviceDelegate(AddDevice);
                             Invoke(del, device);
+                            foundSerialDevices.Add(serialNumber, device);
                         }
 
                     }
