@@ -616,9 +616,8 @@ namespace MelriVan
                             {
                                 memStream = new MemoryStream();
                                 entry.Extract(memStream);
-                                // Each .dli entry is flashed in its own pass. The port is closed
-                                // only on success, so after a failure it stays open for any later
-                                // entry.
+                                // Each .dli entry is flashed in its own pass, and the port is
+                                // closed after each one, whether it worked or not.
                                 if (SerialUpdateFile())
                                 {
                                     serialPort.Close();
@@ -629,6 +628,7 @@ namespace MelriVan
                                 }
                                 else
                                 {
+                                    serialPort.Close();
                                     MessageBox.Show("Failed to upload firmware.");
                                     parent.Invoke(new UpdateForm.UpdateStatusDelegate(parent.UpdateStatus), -1, -1);
                                     parent.Invoke(new UpdateForm.UpdateStatusLabelDelegate(parent.UpdateStatusLabel), "Update failed.");
@@ -636,6 +636,7 @@ namespace MelriVan
                             }
                             catch (Exception e)
                             {
+                                serialPort.Close();
                                 MessageBox.Show("Wrong firmware for selected product.");
                                 parent.Invoke(new UpdateForm.UpdateStatusLabelDelegate(parent.UpdateStatusLabel), "Searching for devices...");
                                 return;

@@ -132,6 +132,9 @@ namespace MelriVan.Tests
             Assert.Equal("Failed to upload firmware.", DismissMessageBox());
             WaitFor(() => Status(form) == "Update failed.");
             Assert.Equal(140, new FileInfo(ReceivedImage("/dev/ttyUSB96")).Length);
+            // The port is let go, so the unit is still found
+            Thread.Sleep(3000);
+            WaitFor(() => Devices(form).Contains("MelriVan RX (0.0.2)"));
         }
 
         [Fact]
