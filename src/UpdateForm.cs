@@ -638,6 +638,7 @@ namespace MelriVan
                             {
                                 serialPort.Close();
                                 MessageBox.Show("Wrong firmware for selected product.");
+                                parent.Invoke(new UpdateForm.UpdateStatusDelegate(parent.UpdateStatus), -1, -1);
                                 parent.Invoke(new UpdateForm.UpdateStatusLabelDelegate(parent.UpdateStatusLabel), "Searching for devices...");
                                 return;
                             }
@@ -667,8 +668,15 @@ namespace MelriVan
                         return false;
                     }
                     //Begin upload mode
-                    this.serialPort.Write(new byte[] { (byte)'e' }, 0, 1);
-                    serialPort.ReadChar();
+                    try
+                    {
+                        this.serialPort.Write(new byte[] { (byte)'e' }, 0, 1);
+                        serialPort.ReadChar();
+                    }
+                    catch (Exception e)
+                    {
+                        return false;
+                    }
 
                     for (int i = 0; i < numberOfPackets; i++)
                     {

@@ -115,9 +115,12 @@ namespace MelriVan.Tests
             UpdateForm form = Show(() => new UpdateForm(new List<Transmitter>()), 0);
 
             // An archive made for another product does not open
-            StartSerialUnit("/dev/ttyUSB94", "--version 255,255,255,255 --serial MVRX0000000004");
+            Process unit = StartSerialUnit("/dev/ttyUSB94", "--version 255,255,255,255 --serial MVRX0000000004");
             Flash(form, "MelriVan RX (No firmware)", Archive(TRANSMITTER_PASSWORD, Image(2, 0)));
             Assert.Equal("Wrong firmware for selected product.", DismissMessageBox());
+            // and the list still drops a unit that is unplugged afterwards
+            Stop(unit);
+            WaitFor(() => !Devices(form).Contains("MelriVan RX (No firmware)"));
 
             // An image that is not a whole number of packets is not sent
             StartSerialUnit("/dev/ttyUSB95", "--version 0,1,0,0 --serial MVRX0000000005");
@@ -135,6 +138,11 @@ namespace MelriVan.Tests
             // The port is let go, so the unit is still found
             Thread.Sleep(3000);
             WaitFor(() => Devices(form).Contains("MelriVan RX (0.0.2)"));
+
+            // A unit that does not answer the start of the upload fails it
+            StartSerialUnit("/dev/ttyUSB97", "--version 0,7,0,0 --serial MVRX0000000007 --no-upload");
+            Flash(form, "MelriVan RX (0.0.7)", Archive(RX_PASSWORD, Image(1, 0)));
+            Assert.Equal("Failed to upload firmware.", DismissMessageBox());
         }
 
         [Fact]

@@ -15,6 +15,7 @@ p.add_argument("--version", default="0,3,2,1", help="the 4 bytes of the 'v' repl
 p.add_argument("--serial", default="MVRX0000000001", help="14 characters")
 p.add_argument("--image", default="rx-image.bin", help="where the uploaded data is kept")
 p.add_argument("--refuse", type=int, default=0, help="refuse this packet (1 is the first)")
+p.add_argument("--no-upload", action="store_true", help="give no answer to 'e'")
 a = p.parse_args()
 
 master, slave = os.openpty()
@@ -45,7 +46,7 @@ try:
             os.write(master, bytes(int(b) for b in a.version.split(",")))
         elif command == b"n":
             os.write(master, a.serial.encode("ascii"))
-        elif command == b"e":
+        elif command == b"e" and not a.no_upload:
             packets = 0
             open(a.image, "wb").close()
             os.write(master, b"1")
