@@ -196,7 +196,15 @@ namespace MelriVan
                     {
                         SerialDevice toRemove = foundSerialDevices[serialNumber];
                         RemoveDeviceDelegate del = new RemoveDeviceDelegate(RemoveDevice);
-                        Invoke(del, toRemove);
+                        // Invoke throws once the form has closed during this pass
+                        try
+                        {
+                            Invoke(del, toRemove);
+                        }
+                        catch (Exception exc)
+                        {
+                            break;
+                        }
                     }
                     serialNumbersToRemove.Clear();
                 }
