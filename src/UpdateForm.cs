@@ -726,8 +726,8 @@ namespace MelriVan
             }
 
             /// <summary>
-            /// Tries up to retries times to open the port, since the scan thread may still hold it
-            /// briefly. Sleep(0) only yields the thread, so the 100 retries pass quickly.
+            /// Tries up to retries times, 10 ms apart, to open the port, since the scan thread may
+            /// still hold it briefly.
             /// </summary>
             private bool TryOpenSerialPort(int retries)
             {
@@ -740,7 +740,7 @@ namespace MelriVan
                 }
                 catch (Exception e)//Something bad happened, try to reopen the port
                 {
-                    Thread.Sleep(0);
+                    Thread.Sleep(10);
                     return TryOpenSerialPort(retries - 1);
                 }
             }
