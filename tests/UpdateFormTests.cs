@@ -243,7 +243,18 @@ namespace MelriVan.Tests
         private static Form WaitForForm(String typeName)
         {
             Form found = null;
-            WaitFor(() => (found = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(form => form.GetType().Name == typeName)) != null);
+            WaitFor(() =>
+            {
+                try
+                {
+                    found = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(form => form.GetType().Name == typeName);
+                }
+                catch (InvalidOperationException)
+                {
+                    // Another thread opened or closed a form while the list was read
+                }
+                return found != null;
+            });
             return found;
         }
 
