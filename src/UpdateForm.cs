@@ -670,7 +670,7 @@ namespace MelriVan
                     // The trimmed image must be an exact multiple of PACKET_LENGTH; for example
                     // 2800 bytes gives 20 packets, but 2801 gives 21 packets of 140 (2940), which
                     // does not match, so the file is rejected before upload mode is entered.
-                    int numberOfPackets = (int)Math.Ceiling((double)fileBytes.Length / (double)PACKET_LENGTH);
+                    int numberOfPackets = (int)Math.Ceiling((double)fileBytes.Length / PACKET_LENGTH);
                     if (numberOfPackets * PACKET_LENGTH != fileBytes.Length)
                     {
                         return false;
@@ -714,8 +714,7 @@ namespace MelriVan
                     // ReadTimeout (5000 ms), stops the whole upload.
                     bytesToUpload = Utilities.Add((byte)'f', bytesToUpload);
                     serialPort.Write(bytesToUpload, 0, bytesToUpload.Length);
-                    char response = '0';
-                    response = (char)serialPort.ReadChar();
+                    char response = (char)serialPort.ReadChar();
                     if (response == '1') return true;
                     else return false;
                 }
